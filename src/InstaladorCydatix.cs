@@ -45,14 +45,14 @@ internal static class InstaladorCydatix {
             // Set only after the swap, so the catch restores the backup only when the program was
             // actually changed.
             programaAlterado = true;
-            string deployCanal = Path.Combine(pasta, "canal-atualizacoes.txt");
+            string arquivoCanal = Path.Combine(pasta, "canal-atualizacoes.txt");
             using (Stream origemCanal = Assembly.GetExecutingAssembly().GetManifestResourceStream("canal-atualizacoes.txt")) {
                 if (origemCanal != null) {
                     using (StreamReader leitor = new StreamReader(origemCanal)) {
                         string urlCanal = leitor.ReadToEnd().Trim();
                         // An empty embedded channel never overwrites an existing channel file; it
                         // is written only when none exists yet.
-                        if (urlCanal.Length > 0 || !File.Exists(deployCanal)) File.WriteAllText(deployCanal, urlCanal);
+                        if (urlCanal.Length > 0 || !File.Exists(arquivoCanal)) File.WriteAllText(arquivoCanal, urlCanal);
                     }
                 }
             }
